@@ -11,7 +11,7 @@ namespace JobManager.Tests
     /// and PostgreSQL behind it (stubs/start). Each test starts from an empty system.jobs table, with a job
     /// that runs every second to show that the service is polling.
     /// </summary>
-    public class JobTests
+    public class JobTests : IDisposable
     {
         private const string Tick = "public.job_tick";
 
@@ -29,6 +29,8 @@ namespace JobManager.Tests
             Execute("CREATE OR REPLACE PROCEDURE public.job_sleep() LANGUAGE sql AS $$ SELECT pg_sleep(60) $$");
             AddJob(Tick, period: 1);
         }
+
+        public void Dispose() => Execute("DELETE FROM system.jobs");
 
         [Fact]
         public async Task DueJobRunsOnceAndIsRescheduledFromItsCompletion()
@@ -98,7 +100,7 @@ namespace JobManager.Tests
         /// <summary>Starts the service with a settings file as its first argument, runs the test against it, and stops it.</summary>
         private static async Task WithService(Func<Task> test)
         {
-            File.WriteAllText("jobs.json", "{\"ConnectionStrings\":{\"MES\":\"Server=localhost,1433;Database=MES;User ID=jobmanager;Password=jobmanager;Encrypt=False\"},\"JobManager\":{\"CheckIntervalMs\":200}}");
+            File.WriteAllText("jobs.json", "{\"ConnectionStrings\":{\"MES\":\"Server=localhost,1433;Database=MES;User ID=jobmanager;Password=jobmanager;Encrypt=False\"},\"JobManager\":{\"CheckIntervalMs\":1000}}");
             using var host = Program.CreateHostBuilder(new[] { "jobs.json" }).Build();
             await host.StartAsync();
             try
