@@ -174,10 +174,10 @@ class Session(TcpClient client)
             {
                 var max = BitConverter.ToUInt16(data, p);
                 p += 7;
-                var text = new MemoryStream();
                 if (max == 0xFFFF && BitConverter.ToUInt64(data, p) != ulong.MaxValue)
                 {
                     // PLP: chunks, each with its length, up to one of length 0.
+                    var text = new MemoryStream();
                     for (p += 8; BitConverter.ToInt32(data, p) is var chunk && chunk > 0; p += 4 + chunk)
                     {
                         text.Write(data, p + 4, chunk);
@@ -256,13 +256,14 @@ class Session(TcpClient client)
         long count = 0;
         if (reader.FieldCount > 0)
         {
+            var types = Enumerable.Range(0, reader.FieldCount).Select(i => TypeOf(reader.GetFieldType(i))).ToArray();
             w.Write((byte)0x81);
             w.Write((ushort)reader.FieldCount);
             for (int i = 0; i < reader.FieldCount; i++)
             {
                 w.Write(0u);
                 w.Write((ushort)0x0001);
-                var (type, size) = TypeOf(reader.GetFieldType(i));
+                var (type, size) = types[i];
                 w.Write(type);
                 if (type == 0xE7)
                 {
@@ -280,7 +281,7 @@ class Session(TcpClient client)
                 w.Write((byte)0xD1);
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    var (type, size) = TypeOf(reader.GetFieldType(i));
+                    var (type, size) = types[i];
                     var value = reader.GetValue(i);
                     if (value is DBNull)
                     {
