@@ -71,8 +71,8 @@ namespace JobManager.Tests
                 await Completed("public.job_fail");
                 await Completed("public.job_fail_restart");
             });
-            Assert.Equal("P f error: broken public.job_fail", Execute("SELECT concat_ws(' ', " + Status + ") FROM system.jobs WHERE sprocedure = @p0", "public.job_fail"));
-            Assert.Equal("P t error: broken public.job_fail_restart", Execute("SELECT concat_ws(' ', " + Status + ") FROM system.jobs WHERE sprocedure = @p0", "public.job_fail_restart"));
+            Assert.Equal("P f error: broken public.job_fail", StatusOf("public.job_fail"));
+            Assert.Equal("P t error: broken public.job_fail_restart", StatusOf("public.job_fail_restart"));
         }
 
         [Fact]
@@ -87,10 +87,13 @@ namespace JobManager.Tests
                 await Completed("public.job_sleep");
                 await Ticks(Runs(Tick) + 1);
             });
-            Assert.Equal("P f error: Operation cancelled by user.", Execute("SELECT concat_ws(' ', " + Status + ") FROM system.jobs WHERE sprocedure = @p0", "public.job_sleep"));
+            Assert.Equal("P f error: Operation cancelled by user.", StatusOf("public.job_sleep"));
         }
 
         private const string Status = "currentstatus, enabled, lastexecutionresult";
+
+        private static object? StatusOf(string procedure) =>
+            Execute("SELECT concat_ws(' ', " + Status + ") FROM system.jobs WHERE sprocedure = @p0", procedure);
 
         /// <summary>Adds a job; next and start are seconds from now, null for NULL.</summary>
         private static void AddJob(string procedure, int? period = null, bool enabled = true, bool restart = false, double? next = 0, double? start = null) =>
