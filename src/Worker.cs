@@ -121,10 +121,9 @@ namespace JobManager
                                     else if (!Enabled & Running)
                                     {
                                         _logger.LogInformation($"Stopping {sProcedure}  {sessionId} {Status}");
-                                        // If no entry exists for this procedure, the indexer
-                                        // throws. The outer catch then ends this poll, and the
-                                        // remaining rows are not examined.
-                                        JobTasks[sProcedure].CancellationTokenSource.Cancel();
+                                        // A run that this process did not start, as after a
+                                        // restart, has no entry and is left alone.
+                                        JobTasks.GetValueOrDefault(sProcedure)?.CancellationTokenSource.Cancel();
                                     }
                                 }
                             }

@@ -14,6 +14,7 @@ namespace JobManager.Tests
     public class JobTests : IDisposable
     {
         private const string Tick = "public.job_tick";
+        private const string Database = "Host=localhost;Username=jobmanager;Password=jobmanager;Database=MES";
 
         public JobTests()
         {
@@ -78,6 +79,11 @@ namespace JobManager.Tests
         [Fact]
         public async Task RunningJobThatIsDisabledIsCancelled()
         {
+            // first a disabled job running on a session that the service did not start, as after a restart
+            AddJob("public.job_elsewhere", enabled: false);
+            using var elsewhere = new NpgsqlConnection(Database + ";Application Name=public.job_elsewhere");
+            elsewhere.Open();
+            var sleeping = new NpgsqlCommand("SELECT pg_sleep(60)", elsewhere).ExecuteNonQueryAsync();
             AddJob("public.job_sleep");
             await WithService(async () =>
             {
@@ -88,6 +94,8 @@ namespace JobManager.Tests
                 await Ticks(Runs(Tick) + 1);
             });
             Assert.Equal("P f error: Operation cancelled by user.", StatusOf("public.job_sleep"));
+            Execute("SELECT pg_cancel_backend(pid) FROM pg_stat_activity WHERE application_name = @p0", "public.job_elsewhere");
+            await Assert.ThrowsAsync<PostgresException>(() => sleeping);
         }
 
         private const string Status = "currentstatus, enabled, lastexecutionresult";
@@ -137,7 +145,7 @@ namespace JobManager.Tests
 
         private static object? Execute(string sql, params object?[] values)
         {
-            using var connection = new NpgsqlConnection("Host=localhost;Username=jobmanager;Password=jobmanager;Database=MES");
+            using var connection = new NpgsqlConnection(Database);
             connection.Open();
             using var command = new NpgsqlCommand(sql, connection);
             for (int i = 0; i < values.Length; i++)
