@@ -33,11 +33,11 @@ namespace JobManager
                         .AddCommandLine(args);
 
                     // Support custom settings file via command line (Windows Service compatible)
-                    if (args != null && args.Length > 0 && File.Exists(args[0]))
+                    if (args != null && args.Length > 0 && File.Exists(Path.Combine(env.ContentRootPath, args[0])))
                     {
                         // Added last, so its values override the environment variables and the
-                        // command line. If the first argument is not an existing file, it is
-                        // ignored here.
+                        // command line. A relative path is taken from the content root, where it is
+                        // loaded from. If the first argument is not an existing file, it is ignored here.
                         configuration.AddJsonFile(args[0], optional: false, reloadOnChange: true);
                     }
                 })

@@ -25,6 +25,12 @@ namespace JobManager.Tests
             {
                 Environment.SetEnvironmentVariable("JobManager__CheckIntervalMs", null);
             }
+
+            // as for a service, whose working directory is not its content root
+            Directory.CreateDirectory("service");
+            File.Copy("appsettings.json", "service/appsettings.json", true);
+            File.WriteAllText("service/service.json", "{\"JobManager\":{\"CheckIntervalMs\":9}}");
+            Assert.Equal("9", CheckInterval("service.json", "--contentRoot=service"));
         }
     }
 }
