@@ -141,7 +141,7 @@ namespace JobManager
                     // this poll and skips cleanup.
                     _logger.LogError(ex, "Main Loop exception");
 
-                    Thread.Sleep(10000); // Let the system recover
+                    await Task.WhenAny(Task.Delay(10000, stoppingToken)); // Let the system recover; a stop ends the wait
                 }
             }
             _logger.LogInformation("Task Exiting");
