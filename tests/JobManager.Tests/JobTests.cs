@@ -108,11 +108,10 @@ namespace JobManager.Tests
             Execute("INSERT INTO system.jobs (sprocedure, periodtime, enabled, restartafterfailure, nextexecutiontime, starttime) VALUES (@p0, @p1::int, @p2, @p3, LOCALTIMESTAMP + @p4::float8 * interval '1 second', LOCALTIMESTAMP + @p5::float8 * interval '1 second')",
                 procedure, period, enabled, restart, next, start);
 
-        /// <summary>Starts the service with a settings file as its first argument, runs the test against it, and stops it.</summary>
+        /// <summary>Starts the service with its own appsettings.json, runs the test against it, and stops it.</summary>
         private static async Task WithService(Func<Task> test)
         {
-            File.WriteAllText("jobs.json", "{\"ConnectionStrings\":{\"MES\":\"Server=localhost,1433;Database=MES;User ID=jobmanager;Password=jobmanager;Encrypt=False\"},\"JobManager\":{\"CheckIntervalMs\":1000}}");
-            using var host = Program.CreateHostBuilder(new[] { "jobs.json" }).Build();
+            using var host = Program.CreateHostBuilder(Array.Empty<string>()).Build();
             await host.StartAsync();
             try
             {
