@@ -209,7 +209,7 @@ namespace JobManager
                     else
                     {
                         _logger.LogInformation("Exception " + sProcedure + " " + ex.Message);
-                        _logger.LogError(ex, sProcedure ?? "");
+                        _logger.LogError(ex, sProcedure);
                         if (!RestartAfterFailure)
                         {
                             // This runs before the continuation, so the job is switched off before
@@ -268,7 +268,7 @@ namespace JobManager
             }
             catch (Exception ex)
             {
-                _logger.LogInformation("Exception updating " + sProcedure + " " + ex.Message + "");
+                _logger.LogInformation("Exception updating " + sProcedure + " " + ex.Message);
                 _logger.LogError(ex, "Error on updating " + sProcedure);
             }
         }
@@ -297,7 +297,7 @@ namespace JobManager
             }
             catch (Exception ex)
             {
-                _logger.LogInformation("Exception updating " + sProcedure + " " + ex.Message + "");
+                _logger.LogInformation("Exception updating " + sProcedure + " " + ex.Message);
                 _logger.LogError(ex, "Error on updating " + sProcedure);
             }
         }
@@ -326,7 +326,7 @@ namespace JobManager
             }
             catch (Exception ex)
             {
-                _logger.LogInformation("Exception disabling " + sProcedure + " " + ex.Message + "");
+                _logger.LogInformation("Exception disabling " + sProcedure + " " + ex.Message);
                 _logger.LogError(ex, "Error on Disabling " + sProcedure);
             }
 
