@@ -85,7 +85,7 @@ namespace JobManager
                                     var sessionId = "null";
                                     if (!dr.IsDBNull("sessionId"))
                                     {
-                                        sessionId = dr.GetInt16("SessionId").ToString();
+                                        sessionId = dr.GetInt16("sessionId").ToString();
                                     }
                                     var restartAfterFailure = dr.GetBoolean("restartAfterFailure");
 
@@ -118,7 +118,7 @@ namespace JobManager
                                         // Replaces any earlier entry for the same procedure.
                                         UpsertJobTask(sProcedure, jt);
                                     }
-                                    else if (!Enabled & Running)
+                                    else if (!Enabled && Running)
                                     {
                                         _logger.LogInformation($"Stopping {sProcedure}  {sessionId} {Status}");
                                         // A run that this process did not start, as after a
